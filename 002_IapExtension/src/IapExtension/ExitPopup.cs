@@ -11,7 +11,7 @@ public class ExitPopup : PopupBase {
 
 	public void OnYesButtonClick () {
         // Exit is delegated to the shop manager singleton.
-        Singleton<ShopChargeManager>.instance.TrueExitGame();
+        Singleton<ShopChargeManager>.singleton.TrueExitGame();
     }
 	
 

@@ -4,6 +4,7 @@ using System.Text;
 using Octopus.Android.MMarket;
 using Octopus.Common;
 using UnityEngine;
+using ALRENIXStd;
 
 namespace IapExtension
 {
@@ -204,7 +205,7 @@ namespace IapExtension
 
         void OnDestroy()
         {
-
+            MMarketAndroid.Instance.OnBillingFinishEvent -= this.HandleOnBillingFinishEvent;
         }
 
         public static string GetRmbString(float amount)

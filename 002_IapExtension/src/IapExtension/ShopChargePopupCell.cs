@@ -46,7 +46,7 @@ namespace IapExtension
 	        {
 	            if (shopData.ProductType == ProductType.Theme)
 	            {
-	                var expireDate = ShopChargeManager.Instance.GetExpireDateForTheme(shopData.Tag);
+	                var expireDate = ShopChargeManager.singleton.GetExpireDateForTheme(shopData.Tag);
 	                var s = expireDate - DateTime.Now;
 	                // Any remaining time counts as a whole extra day: 2 days 3 hours left shows 3,
 	                // and an expired or exactly-now date gives 0, which hides the label.
@@ -101,7 +101,7 @@ namespace IapExtension
 		public void CellButtonClick()
 		{
 			// This uses the data from the last Configure call, and is null before the first one.
-			ShopChargeManager.Instance.BuyProduct(productData);
+			ShopChargeManager.singleton.BuyProduct(productData);
 		}
 
 	}

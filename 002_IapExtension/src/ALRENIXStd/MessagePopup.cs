@@ -1,0 +1,12 @@
+namespace ALRENIXStd
+{
+    public class MessagePopup : PopupBase
+    {
+        public UILabel messageLabel;
+
+        public void Configure(string message)
+        {
+            messageLabel.text = message;
+        }
+    }
+}
