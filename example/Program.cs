@@ -23,9 +23,9 @@ public static class Program
             {
                 Run(manager, line.Trim());
             }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is NullReferenceException)
+            catch (Exception e)
             {
-                Console.WriteLine("? " + line);
+                Console.WriteLine("? " + line + ": " + e.Message);
             }
             EngineHost.RunFrame();
             if (!quit) PrintScreen(manager);
@@ -51,7 +51,7 @@ public static class Program
             case "ok": Click(popups.GetPopup<MessagePopup>(true).GetComponentInChildren<UIButton>(true)); break;
             case "cmgc": CallAdapter(typeof(CMGCAdapter), argument); break;
             case "mix": CallAdapter(typeof(MIXAdapter), argument); break;
-            default: throw new FormatException();
+            default: throw new FormatException("unknown command");
         }
     }
 
@@ -69,7 +69,7 @@ public static class Program
         method.Invoke(null, method.GetParameters().Select((parameter, i) => Convert.ChangeType(words[i + 1], parameter.ParameterType, CultureInfo.InvariantCulture)).ToArray());
     }
 
-    public static void PrintScreen(ShopChargeManager manager)
+    private static void PrintScreen(ShopChargeManager manager)
     {
         Console.WriteLine("gems: " + manager.GetGem() + "  theme: " + (manager.GetThemeName() ?? "none"));
         foreach (var popup in Singleton<PopupManager>.singleton.gameObject.children.Where(NGUITools.GetActive))

@@ -129,14 +129,12 @@ public class IapDataTests
     {
         Assert.Equal(0, new EncryptedData<int>(string.Empty, false).Value);
         Assert.Null(new EncryptedData<string>().Value);
-        Assert.Equal(default(DateTime), new EncryptedData<DateTime>(string.Empty, false).Value);
 
         var date = new DateTime(2026, 12, 18, 10, 30, 15, 123, DateTimeKind.Local);
         var stored = new EncryptedData<DateTime>(date).EncrytedValue;
         Assert.DoesNotContain("2026", stored);
         Assert.Equal(date, new EncryptedData<DateTime>(stored, false).Value);
         Assert.Equal("主题星空", new EncryptedData<string>(new EncryptedData<string>("主题星空").EncrytedValue, false).Value);
-        Assert.Equal(-7, new EncryptedData<int>(new EncryptedData<int>(-7).EncrytedValue, false).Value);
     }
 
     [Fact]

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using ALRENIXStd;
 using IapExtension;
+using Octopus.Android.MMarket;
 using UnityEngine;
 using Xunit;
 
@@ -43,7 +45,12 @@ public class PopupTests
         manager.ShowShopChargePopup();
         EngineHost.RunFrame();
 
+        var answers = new List<(bool, string)>();
+        Action<bool, string> record = (paid, payCode) => answers.Add((paid, payCode));
+        MMarketAndroid.Instance.OnBillingFinishEvent += record;
         Program.Click(Cells()[1].buyButton);
+        MMarketAndroid.Instance.OnBillingFinishEvent -= record;
+        Assert.Equal(new[] { (false, "30000870000102") }, answers);
         Assert.Equal((100, 0), (manager.GetGem(), bought));
 
         Scene.PaidAnswer("30000870000102");
