@@ -48,9 +48,9 @@ namespace IapExtension
 
         private const string _kDiamondString = "颗钻石";
 
-        private const string _kFuBiString = "个钻石";
+        private const string _kDiamondAltString = "个钻石";
 
-        private const string _kZuanShiString = "颗宝石";
+        private const string _kGemAltString = "颗宝石";
 
         private const string _kThemeString = "主题";
 
@@ -74,7 +74,7 @@ namespace IapExtension
 
         private const int _kRewardGemAmount = 50;
 
-        private const int _kRewardSeconds = 60;
+        private const int _kRewardMinutes = 60;
 
         private const float _kUpdateRewardIntervalInSeconds = 10.0f;
 
@@ -304,7 +304,7 @@ namespace IapExtension
 
             DateTime timestamp = dataIn.Value;
 
-            if ((DateTime.Now - timestamp).TotalMinutes > _kRewardSeconds)
+            if ((DateTime.Now - timestamp).TotalMinutes > _kRewardMinutes)
             {
                 Debug.Log("ShopChargeManager: Time is due. Applying reward...");
 
@@ -326,7 +326,7 @@ namespace IapExtension
 
             DateTime timestamp = dataIn.Value;
 
-            return TimeSpan.FromMinutes(_kRewardSeconds) - (DateTime.Now - timestamp);
+            return TimeSpan.FromMinutes(_kRewardMinutes) - (DateTime.Now - timestamp);
         }
 
         public void ShowShopChargePopup()
@@ -786,11 +786,11 @@ namespace IapExtension
 
                     data.Tag = gemNumber.ToString();
                 }
-                else if (productName.EndsWith(_kFuBiString))
+                else if (productName.EndsWith(_kDiamondAltString))
                 {
                     data.ProductType = ProductType.Gem;
 
-                    string gemString = productName.Remove(productName.Length - _kFuBiString.Length);
+                    string gemString = productName.Remove(productName.Length - _kDiamondAltString.Length);
 
                     int gemNumber;
 
@@ -803,11 +803,11 @@ namespace IapExtension
 
                     data.Tag = gemNumber.ToString();
                 }
-                else if (productName.EndsWith(_kZuanShiString))
+                else if (productName.EndsWith(_kGemAltString))
                 {
                     data.ProductType = ProductType.Gem;
 
-                    string gemString = productName.Remove(productName.Length - _kZuanShiString.Length);
+                    string gemString = productName.Remove(productName.Length - _kGemAltString.Length);
 
                     int gemNumber;
 
@@ -1004,7 +1004,7 @@ namespace IapExtension
         {
             Debug.LogWarning("Making instant reward...");
 
-            EncryptedData<DateTime> dataOut = new EncryptedData<DateTime>(DateTime.Now - TimeSpan.FromMinutes(_kRewardSeconds) + TimeSpan.FromSeconds(_kUpdateRewardIntervalInSeconds));
+            EncryptedData<DateTime> dataOut = new EncryptedData<DateTime>(DateTime.Now - TimeSpan.FromMinutes(_kRewardMinutes) + TimeSpan.FromSeconds(_kUpdateRewardIntervalInSeconds));
 
             PlayerPrefs.SetString(_kRewardTimestampPrefKey, dataOut.EncrytedValue);
         }

@@ -47,10 +47,10 @@ namespace IapExtension
 	            if (shopData.ProductType == ProductType.Theme)
 	            {
 	                var expireDate = ShopChargeManager.singleton.GetExpireDateForTheme(shopData.Tag);
-	                var s = expireDate - DateTime.Now;
+	                var timeLeft = expireDate - DateTime.Now;
 	                // Any remaining time counts as a whole extra day: 2 days 3 hours left shows 3,
 	                // and an expired or exactly-now date gives 0, which hides the label.
-	                var leftDays = s.Ticks > 0 ? s.Days + 1 : 0;
+	                var leftDays = timeLeft.Ticks > 0 ? timeLeft.Days + 1 : 0;
 	                if (leftDays > 0)
 	                {
 	                    NGUITools.SetActive(dayLimit.gameObject, true);
