@@ -74,11 +74,11 @@ public class IapDataTests
     public void HourlyRewardIsGivenOnlyWhenTheTimestampIsOverAnHourOld()
     {
         PlayerPrefs.DeleteAll();
-        PlayerPrefs.SetString("IAP_EXT_REWARD_TIEMSTAMP", new EncryptedData<DateTime>(DateTime.Now.AddMinutes(-61)).EncrytedValue);
+        PlayerPrefs.SetString("IAP_EXT_REWARD_TIEMSTAMP", new EncryptedData<DateTime>(DateTime.Now.AddMinutes(-61)).EncryptedValue);
         var manager = GameScene.Load();
         Assert.Equal(150, manager.GetGem());
 
-        PlayerPrefs.SetString("IAP_EXT_REWARD_TIEMSTAMP", new EncryptedData<DateTime>(DateTime.Now.AddMinutes(-59)).EncrytedValue);
+        PlayerPrefs.SetString("IAP_EXT_REWARD_TIEMSTAMP", new EncryptedData<DateTime>(DateTime.Now.AddMinutes(-59)).EncryptedValue);
         manager.UpdateReward();
         Assert.Equal(150, manager.GetGem());
     }
@@ -131,10 +131,10 @@ public class IapDataTests
         Assert.Null(new EncryptedData<string>().Value);
 
         var date = new DateTime(2026, 12, 18, 10, 30, 15, 123, DateTimeKind.Local);
-        var stored = new EncryptedData<DateTime>(date).EncrytedValue;
+        var stored = new EncryptedData<DateTime>(date).EncryptedValue;
         Assert.DoesNotContain("2026", stored);
         Assert.Equal(date, new EncryptedData<DateTime>(stored, false).Value);
-        Assert.Equal("主题星空", new EncryptedData<string>(new EncryptedData<string>("主题星空").EncrytedValue, false).Value);
+        Assert.Equal("主题星空", new EncryptedData<string>(new EncryptedData<string>("主题星空").EncryptedValue, false).Value);
     }
 
     [Fact]

@@ -269,13 +269,13 @@ namespace IapExtension
             }
         }
 
-        public void UpdateScore(int scoreInterger)
+        public void UpdateScore(int score)
         {
             int scoresForBonus = _gameConfig.ScoresForBonus;
 
-            int newScore = scoreInterger + 1;
+            int newScore = score + 1;
 
-            if (newScore / scoresForBonus > scoreInterger / scoresForBonus)
+            if (newScore / scoresForBonus > score / scoresForBonus)
             {
                 AddGem(_gameConfig.GemsPerBonus);
             }
@@ -285,22 +285,22 @@ namespace IapExtension
         {
             Debug.Log("ShopChargeManager: UpdateReward");
 
-            string encrypedTimestamp = PlayerPrefs.GetString(_kRewardTimestampPrefKey, string.Empty);
+            string encryptedTimestamp = PlayerPrefs.GetString(_kRewardTimestampPrefKey, string.Empty);
 
-            if (string.IsNullOrEmpty(encrypedTimestamp))
+            if (string.IsNullOrEmpty(encryptedTimestamp))
             {
                 // Early return
 
                 EncryptedData<DateTime> dataOut = new EncryptedData<DateTime>(DateTime.Now);
 
-                PlayerPrefs.SetString(_kRewardTimestampPrefKey, dataOut.EncrytedValue);
+                PlayerPrefs.SetString(_kRewardTimestampPrefKey, dataOut.EncryptedValue);
 
                 base.Invoke("UpdateReward", _kUpdateRewardIntervalInSeconds);
 
                 return;
             }
 
-            EncryptedData<DateTime> dataIn = new EncryptedData<DateTime>(encrypedTimestamp, false);
+            EncryptedData<DateTime> dataIn = new EncryptedData<DateTime>(encryptedTimestamp, false);
 
             DateTime timestamp = dataIn.Value;
 
@@ -312,7 +312,7 @@ namespace IapExtension
 
                 EncryptedData<DateTime> dataOut = new EncryptedData<DateTime>(DateTime.Now);
 
-                PlayerPrefs.SetString(_kRewardTimestampPrefKey, dataOut.EncrytedValue);
+                PlayerPrefs.SetString(_kRewardTimestampPrefKey, dataOut.EncryptedValue);
             }
 
             base.Invoke("UpdateReward", _kUpdateRewardIntervalInSeconds);
@@ -320,9 +320,9 @@ namespace IapExtension
 
         private TimeSpan GetRewardRemainingTime()
         {
-            string encrypedTimestamp = PlayerPrefs.GetString(_kRewardTimestampPrefKey, string.Empty);
+            string encryptedTimestamp = PlayerPrefs.GetString(_kRewardTimestampPrefKey, string.Empty);
 
-            EncryptedData<DateTime> dataIn = new EncryptedData<DateTime>(encrypedTimestamp, false);
+            EncryptedData<DateTime> dataIn = new EncryptedData<DateTime>(encryptedTimestamp, false);
 
             DateTime timestamp = dataIn.Value;
 
@@ -451,7 +451,7 @@ namespace IapExtension
                 EncryptedData<int> dataOut = new EncryptedData<int>();
                 dataOut.Value = value;
 
-                PlayerPrefs.SetString(_kGemPrefKey, dataOut.EncrytedValue);
+                PlayerPrefs.SetString(_kGemPrefKey, dataOut.EncryptedValue);
 
                 OnGemChanged(value, 0);
             }
@@ -471,7 +471,7 @@ namespace IapExtension
 
                 dataIn.Value = gem;
 
-                PlayerPrefs.SetString(_kGemPrefKey, dataIn.EncrytedValue);
+                PlayerPrefs.SetString(_kGemPrefKey, dataIn.EncryptedValue);
 
                 OnGemChanged(gem, amount);
 
@@ -488,7 +488,7 @@ namespace IapExtension
                 EncryptedData<string> dataIn =
                     new EncryptedData<string>(encryptedTheme, false)
                     {
-                        EncrytedValue = PlayerPrefs.GetString(_kThemePrefKey)
+                        EncryptedValue = PlayerPrefs.GetString(_kThemePrefKey)
                     };
 
                 string theme = dataIn.Value;
@@ -504,7 +504,7 @@ namespace IapExtension
                 EncryptedData<string> dataOut = new EncryptedData<string>();
                 dataOut.Value = themeName;
 
-                PlayerPrefs.SetString(_kThemePrefKey, dataOut.EncrytedValue);
+                PlayerPrefs.SetString(_kThemePrefKey, dataOut.EncryptedValue);
 
                 OnThemeChanged(themeName);
             }
@@ -557,7 +557,7 @@ namespace IapExtension
 
                 EncryptedData<string> dataOut = new EncryptedData<string>(date.ToString());
 
-                PlayerPrefs.SetString(keyName, dataOut.EncrytedValue);
+                PlayerPrefs.SetString(keyName, dataOut.EncryptedValue);
 
                 OnThemeChanged(tag);
             }
@@ -895,7 +895,7 @@ namespace IapExtension
 
             EncryptedData<int> dataOut = new EncryptedData<int>(productCount);
 
-            PlayerPrefs.SetString(keyName, dataOut.EncrytedValue);
+            PlayerPrefs.SetString(keyName, dataOut.EncryptedValue);
 
             return productCount;
         }
@@ -1006,7 +1006,7 @@ namespace IapExtension
 
             EncryptedData<DateTime> dataOut = new EncryptedData<DateTime>(DateTime.Now - TimeSpan.FromMinutes(_kRewardMinutes) + TimeSpan.FromSeconds(_kUpdateRewardIntervalInSeconds));
 
-            PlayerPrefs.SetString(_kRewardTimestampPrefKey, dataOut.EncrytedValue);
+            PlayerPrefs.SetString(_kRewardTimestampPrefKey, dataOut.EncryptedValue);
         }
 
         private void OnGemChanged(int value, int delta)

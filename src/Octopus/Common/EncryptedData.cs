@@ -17,7 +17,7 @@ namespace Octopus.Common
 
         public EncryptedData()
         {
-            EncrytedValue = string.Empty;
+            EncryptedValue = string.Empty;
         }
 
         public EncryptedData(T value)
@@ -28,18 +28,18 @@ namespace Octopus.Common
         /// <param name="value">The value as a string: already encrypted unless <paramref name="encrypt"/>.</param>
         public EncryptedData(string value, bool encrypt)
         {
-            EncrytedValue = encrypt ? Encrypt(value) : value;
+            EncryptedValue = encrypt ? Encrypt(value) : value;
         }
 
-        public string EncrytedValue { get; set; }
+        public string EncryptedValue { get; set; }
 
         public T Value
         {
             get
             {
-                if (string.IsNullOrEmpty(EncrytedValue)) return default(T);
+                if (string.IsNullOrEmpty(EncryptedValue)) return default(T);
 
-                string plain = Decrypt(EncrytedValue);
+                string plain = Decrypt(EncryptedValue);
 
                 return (T)Convert.ChangeType(plain, typeof(T), CultureInfo.InvariantCulture);
             }
@@ -48,7 +48,7 @@ namespace Octopus.Common
             {
                 object boxed = value;
 
-                EncrytedValue = Encrypt(boxed is DateTime date ? date.ToString("o", CultureInfo.InvariantCulture) : Convert.ToString(boxed, CultureInfo.InvariantCulture));
+                EncryptedValue = Encrypt(boxed is DateTime date ? date.ToString("o", CultureInfo.InvariantCulture) : Convert.ToString(boxed, CultureInfo.InvariantCulture));
             }
         }
 
