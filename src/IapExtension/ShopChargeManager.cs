@@ -438,9 +438,7 @@ namespace IapExtension
 
                 EncryptedData<int> dataIn = new EncryptedData<int>(encryptedGem, false);
 
-                int gem = dataIn.Value;
-
-                return gem;
+                return dataIn.Value;
             }
         }
 
@@ -485,15 +483,9 @@ namespace IapExtension
             {
                 string encryptedTheme = PlayerPrefs.GetString(_kThemePrefKey);
 
-                EncryptedData<string> dataIn =
-                    new EncryptedData<string>(encryptedTheme, false)
-                    {
-                        EncryptedValue = PlayerPrefs.GetString(_kThemePrefKey)
-                    };
+                EncryptedData<string> dataIn = new EncryptedData<string>(encryptedTheme, false);
 
-                string theme = dataIn.Value;
-
-                return theme;
+                return dataIn.Value;
             }
         }
 
@@ -538,14 +530,10 @@ namespace IapExtension
 
                 if (string.IsNullOrEmpty(expireDateString))
                 {
-                    expireDateString = null;
-
                     return DateTime.Now;
                 }
 
-                DateTime expireDate = DateTime.Parse(expireDateString);
-
-                return expireDate;
+                return DateTime.Parse(expireDateString);
             }
         }
 
@@ -705,7 +693,7 @@ namespace IapExtension
                 {
                     case ProductType.Gem:
 
-                        int iconTypeIndex = Math.Max(1, (int)((float)(gemIndex + 1) / (float)gemCount * _kGemIconLevelCount));
+                        int iconTypeIndex = Math.Max(1, (int)((float)(gemIndex + 1) / gemCount * _kGemIconLevelCount));
 
                         product.ProductIcon = string.Format(_kGemIconFormat, iconTypeIndex);
 
@@ -834,7 +822,7 @@ namespace IapExtension
                 data.BuyCount = this.GetProductBuyCount(data.Index);
 
                 // Free IAP points.
-                if (data.ProductCost < 1)
+                if (data.ProductCost < _kFreeProductCostThreshold)
                 {
                     Debug.Log("Set unrepeatable IAP point ShopChargeData with index " + data.Index);
                     data.IsRepeated = false;

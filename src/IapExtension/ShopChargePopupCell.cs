@@ -30,23 +30,22 @@ namespace IapExtension
 		public override void Configure(object data)
 		{
 			// The data must be a ShopChargeData; any other type throws here.
-			ShopChargeData shopData = (ShopChargeData)data;
-			productData = shopData;
+			productData = (ShopChargeData)data;
 			//配置商品名称
 			if (productName != null)
-				productName.text = shopData.ProductName;
+				productName.text = productData.ProductName;
 			//配置当前价格
 			if (productCost != null)
-				productCost.text = ShopChargeManager.GetRmbString(shopData.ProductCost);
+				productCost.text = ShopChargeManager.GetRmbString(productData.ProductCost);
 			//配置商品图片
-			if (productIcon != null && !string.IsNullOrEmpty(shopData.ProductIcon))
-				productIcon.mainTexture = Resources.Load<Texture2D>(Constants.SHOP_CHARGE_TYPE_ICON_PATH + shopData.ProductIcon);
+			if (productIcon != null && !string.IsNullOrEmpty(productData.ProductIcon))
+				productIcon.mainTexture = Resources.Load<Texture2D>(Constants.SHOP_CHARGE_TYPE_ICON_PATH + productData.ProductIcon);
             //配置主题剩余可用天数
             if (dayLimit != null)
 	        {
-	            if (shopData.ProductType == ProductType.Theme)
+	            if (productData.ProductType == ProductType.Theme)
 	            {
-	                var expireDate = ShopChargeManager.singleton.GetExpireDateForTheme(shopData.Tag);
+	                var expireDate = ShopChargeManager.singleton.GetExpireDateForTheme(productData.Tag);
 	                var timeLeft = expireDate - DateTime.Now;
 	                // Any remaining time counts as a whole extra day: 2 days 3 hours left shows 3,
 	                // and an expired or exactly-now date gives 0, which hides the label.
