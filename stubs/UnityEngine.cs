@@ -19,7 +19,6 @@ namespace UnityEngine
         public static void Destroy(Object obj)
         {
             if (obj is GameObject go) go.DestroyTree();
-            else if (obj is Component component && !component.destroyed) component.DestroyComponent();
         }
 
         public static T FindObjectOfType<T>() where T : Object

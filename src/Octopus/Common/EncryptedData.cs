@@ -17,7 +17,6 @@ namespace Octopus.Common
 
         public EncryptedData()
         {
-            EncryptedValue = string.Empty;
         }
 
         public EncryptedData(T value)
